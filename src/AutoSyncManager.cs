@@ -74,6 +74,7 @@ namespace Core.AutoSync
             _appLogic = appLogic;
             _appSettings = appSettings;
             _envSettings = envSettings;
+            AutoSyncCommunicationManager.ServiceAddress = envSettings.AutoSyncServiceAddress;
         }
         #endregion
 
@@ -234,7 +235,7 @@ namespace Core.AutoSync
                     }
 
                     // Call service
-                    TrackhunterAutoSyncPushResponse response = AutoSyncCommunicationManager.PushActions(_appSettings.ApplicationInstanceId, _appSettings.ProfileId, actions);
+                    AutoSyncPushResponse response = AutoSyncCommunicationManager.PushActions(_appSettings.ApplicationInstanceId, _appSettings.ProfileId, actions);
                     
                     // Do any local logic here..
                     if (response.ResultCode.Equals(AutoSyncPushResultCode.QueueFull))

@@ -1,0 +1,21 @@
+namespace APICommon.ActionTracking
+{
+    public enum ActionCode
+    {
+        SyncAddHistory,
+        SyncUpdateFilters,
+        SyncAddMultipleToPlaylist,
+        SyncUpdateMultipleToShortlist,
+        SyncChangeSources,
+        SyncAddToShortlist,
+        SyncCustomEvent,
+        SyncMarkListened,
+        SyncMultiMarkListened,
+        SyncMarkNotListened,
+        SyncRemoveFromPlaylist,
+        SyncRemoveMultipleFromPlaylist,
+        SyncRemoveFromShortlist,
+        SyncRemoveMultipleFromShortlist,
+        SyncLastFetchTimesChanged
+    }
+}

@@ -1,0 +1,58 @@
+using System.Collections.Generic;
+using System.Xml;
+using System.Xml.Schema;
+using System.Xml.Serialization;
+
+namespace APICommon
+{
+    /// <summary>
+    /// A Dictionary that XmlSerializer can write and read back: each entry is an item element
+    /// holding a key and a value element.
+    /// </summary>
+    public class SerializableDictionary<TKey, TValue> : Dictionary<TKey, TValue>, IXmlSerializable
+    {
+        private static readonly XmlSerializer KeySerializer = new XmlSerializer(typeof(TKey));
+        private static readonly XmlSerializer ValueSerializer = new XmlSerializer(typeof(TValue));
+
+        public XmlSchema GetSchema()
+        {
+            return null;
+        }
+
+        public void ReadXml(XmlReader reader)
+        {
+            bool isEmpty = reader.IsEmptyElement;
+            reader.ReadStartElement();
+            if (isEmpty) { return; }
+
+            while (reader.MoveToContent() == XmlNodeType.Element)
+            {
+                reader.ReadStartElement("item");
+                reader.ReadStartElement("key");
+                TKey key = (TKey)KeySerializer.Deserialize(reader);
+                reader.ReadEndElement();
+                reader.ReadStartElement("value");
+                TValue value = (TValue)ValueSerializer.Deserialize(reader);
+                reader.ReadEndElement();
+                reader.ReadEndElement();
+                Add(key, value);
+            }
+            reader.ReadEndElement();
+        }
+
+        public void WriteXml(XmlWriter writer)
+        {
+            foreach (KeyValuePair<TKey, TValue> entry in this)
+            {
+                writer.WriteStartElement("item");
+                writer.WriteStartElement("key");
+                KeySerializer.Serialize(writer, entry.Key);
+                writer.WriteEndElement();
+                writer.WriteStartElement("value");
+                ValueSerializer.Serialize(writer, entry.Value);
+                writer.WriteEndElement();
+                writer.WriteEndElement();
+            }
+        }
+    }
+}
