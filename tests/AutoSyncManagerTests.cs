@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Sockets;
 using APICommon;
 using APICommon.ActionTracking;
+using APICommon.AutoSync;
 using APICommon.Common;
 using AutoSyncService;
 using Core.ActionTracking;
@@ -217,7 +218,7 @@ namespace Core.Tests
             Assert.Equal(("jazz", false), (filter.Value, filter.Inclusive));
             Assert.Equal("One", Assert.Single(Stored<List<TrackHistoryItem>>("B", "History.xml")).Track.Title);
             Assert.Equal(new[] { "radio" }, b.GetDatasourceManager().GetDatasourceUserSettings().SelectedDatasources);
-            Assert.Equal(start, Stored<APICommon.AutoSync.DatasourceFetchData>("B", "DatasourceFetchData.xml").LastFetchData["radio"]);
+            Assert.Equal(start, Stored<DatasourceFetchData>("B", "DatasourceFetchData.xml").LastFetchData["radio"]);
 
             // Nothing that B applied comes back to A.
             Use("A");

@@ -190,8 +190,11 @@ namespace Core
             }
             _dataAccessManager.SaveTrackList(listType);
 
-            if (raiseUpdateUIEvent && listType == TrackListType.Playlist) { RaiseUpdatePlaylistUIEvent(); }
-            else if (raiseUpdateUIEvent) { RaiseUpdateShortlistUIEvent(); }
+            if (raiseUpdateUIEvent)
+            {
+                if (listType == TrackListType.Playlist) { RaiseUpdatePlaylistUIEvent(); }
+                else { RaiseUpdateShortlistUIEvent(); }
+            }
             return removed;
         }
         #endregion
