@@ -129,54 +129,56 @@ namespace Core.AutoSync
                     Catchup(true);
 
                     // The flag is a plain static bool with no lock, so it only stops a re-entrant
-                    // poll; a poll that throws from an event handler before the end would leave it
-                    // set and block every later poll.
+                    // poll; it is reset in the finally block, so a poll that throws from an event
+                    // handler does not block later polls.
                     _pollInProgress = true;
-
-                    // Raise event
-                    if (AutoSyncPollStarted != null) { AutoSyncPollStarted(); }
-
-                    // Push and then pull, while catching up we're making sure there are no new changes (other profiles/devices may already have been working)
-                    while (true)
+                    try
                     {
-                        // Push Changes
-                        int pushTotal = PushChangesUp();
+                        // Raise event
+                        if (AutoSyncPollStarted != null) { AutoSyncPollStarted(); }
 
-                        // Pull Changes
-                        int pullTotal = 0;
-                        // The pull runs only when the push did not fail; a push exception or a
-                        // full remote queue leaves pushTotal at -1, so nothing is pulled and
-                        // pullTotal stays 0, which ends a catch-up loop.
-                        if (pushTotal > -1) { pullTotal = PullChangesDown(playlistTracksFree, shortlistTracksFree, listsAreDisplayingView); }
-
-                        // Send all data to another device request has been processed
-                        if(_justProcessedSendAllDataRequest) {  _justProcessedSendAllDataRequest = false; }
-                        else
+                        // Push and then pull, while catching up we're making sure there are no new changes (other profiles/devices may already have been working)
+                        while (true)
                         {
-                            // Catching up?
-                            if (_doCatchUp)
-                            {
-                                LogWriter.Debug("Catchup mode [" + _doCatchUp.ToString() + "]");
-                                // Some changes made, go again
-                                if (pushTotal > 0 || pullTotal > 0)
-                                {
-                                    LogWriter.Debug("Changes were pushed or pulled down so looking for more to catch up");
-                                }
-                                // No changes made, stop
-                                else
-                                {
-                                    LogWriter.Debug("NO changes were processed so not looking for more and switching off catchup mode");
-                                    break;
-                                }
-                            }
-                            // NOT Catching up, stop
-                            else { break; }
-                        }
-                    }
+                            // Push Changes
+                            int pushTotal = PushChangesUp();
 
-                    // Done catching up
-                    _doCatchUp = false;
-                    _pollInProgress = false;
+                            // Pull Changes
+                            int pullTotal = 0;
+                            // The pull runs only when the push did not fail; a push exception or a
+                            // full remote queue leaves pushTotal at -1, so nothing is pulled and
+                            // pullTotal stays 0, which ends a catch-up loop.
+                            if (pushTotal > -1) { pullTotal = PullChangesDown(playlistTracksFree, shortlistTracksFree, listsAreDisplayingView); }
+
+                            // Send all data to another device request has been processed
+                            if(_justProcessedSendAllDataRequest) {  _justProcessedSendAllDataRequest = false; }
+                            else
+                            {
+                                // Catching up?
+                                if (_doCatchUp)
+                                {
+                                    LogWriter.Debug("Catchup mode [" + _doCatchUp.ToString() + "]");
+                                    // Some changes made, go again
+                                    if (pushTotal > 0 || pullTotal > 0)
+                                    {
+                                        LogWriter.Debug("Changes were pushed or pulled down so looking for more to catch up");
+                                    }
+                                    // No changes made, stop
+                                    else
+                                    {
+                                        LogWriter.Debug("NO changes were processed so not looking for more and switching off catchup mode");
+                                        break;
+                                    }
+                                }
+                                // NOT Catching up, stop
+                                else { break; }
+                            }
+                        }
+
+                        // Done catching up
+                        _doCatchUp = false;
+                    }
+                    finally { _pollInProgress = false; }
 
                     // Raise event
                     if (AutoSyncPollFinished != null) { AutoSyncPollFinished(); }

@@ -350,6 +350,13 @@ namespace Core.Tests
             Assert.Equal("PollFinished", _events.Last());
             Assert.Equal(1, AutoSyncManager.LocalQueueCount);
 
+            // A handler that throws leaves the poll, and the next poll still runs.
+            AutoSyncManager.AutoSyncPollErrorEventHandler fail = (type, message) => throw new InvalidOperationException(message);
+            AutoSyncManager.AutoSyncPollError += fail;
+            Assert.Throws<InvalidOperationException>(() => Poll());
+            AutoSyncManager.AutoSyncPollError -= fail;
+            Assert.False(AutoSyncManager.PollInProgress());
+
             StartService(1);
             Use("B");
             Poll();
