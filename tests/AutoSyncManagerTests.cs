@@ -353,8 +353,8 @@ namespace Core.Tests
             // A handler that throws leaves the poll, and the next poll still runs.
             AutoSyncManager.AutoSyncPollErrorEventHandler fail = (type, message) => throw new InvalidOperationException(message);
             AutoSyncManager.AutoSyncPollError += fail;
-            Assert.Throws<InvalidOperationException>(() => Poll());
-            AutoSyncManager.AutoSyncPollError -= fail;
+            try { Assert.Throws<InvalidOperationException>(() => Poll()); }
+            finally { AutoSyncManager.AutoSyncPollError -= fail; }
             Assert.False(AutoSyncManager.PollInProgress());
 
             StartService(1);
