@@ -291,7 +291,7 @@ namespace Core.AutoSync
                 // In theory this should have been filtered out above but lets just be safe..
                 if(action.Code.Equals(ActionCode.SyncMarkListened))
                 {
-                    markedListenedTracks.Add(((DLL_Track)action.Data));
+                    markedListenedTracks.Add((DLL_Track)action.Data);
 
                     // Keep track of latest date, we may need this for multiMarkListen action
                     if(action.Date > latestActionTime)
@@ -352,7 +352,7 @@ namespace Core.AutoSync
                         // In theory this should have been filtered out above but lets just be safe..
                         if (action.Code.Equals(actionType))
                         {
-                            removedTracks.Add(((DLL_Track)action.Data));
+                            removedTracks.Add((DLL_Track)action.Data);
 
                             if (action.Date > latestActionTime)
                             {
@@ -693,7 +693,7 @@ namespace Core.AutoSync
 
         private static bool ProcessAddHistory(ActionSyncAddHistory action)
         {
-            List<TrackHistoryItem> trackHistoryItems = (List<TrackHistoryItem>)(((Action)action).Data);
+            List<TrackHistoryItem> trackHistoryItems = (List<TrackHistoryItem>)action.Data;
 
             LogWriter.Debug("Adding [" + trackHistoryItems.Count + "] tracks to history");
 
@@ -703,7 +703,7 @@ namespace Core.AutoSync
 
         private static bool ProcessUpdateFilters(ActionSyncUpdateFilters action)
         {
-            List<SyncUpdateFiltersAction> actions = (List<SyncUpdateFiltersAction>)(((Action)action).Data);
+            List<SyncUpdateFiltersAction> actions = (List<SyncUpdateFiltersAction>)action.Data;
 
             LogWriter.Debug("Updating [" + actions.Count + "] filter actions");
 
@@ -757,7 +757,7 @@ namespace Core.AutoSync
 
         private static bool ProcessAddMultipleToPlaylist(ActionSyncAddMultipleToPlaylist action)
         {
-            List<DLL_Track> localTracks = RemovePreloadsFromAutoSyncTracks((List<DLL_Track>)(((Action)action).Data));
+            List<DLL_Track> localTracks = RemovePreloadsFromAutoSyncTracks((List<DLL_Track>)action.Data);
 
             LogWriter.Debug("Adding [" + localTracks.Count + "] tracks to playlist");
 
@@ -767,7 +767,7 @@ namespace Core.AutoSync
 
         private static bool ProcessChangeSources(ActionSyncChangeSources action)
         {
-            DatasourceUserSettings localSettings = (DatasourceUserSettings)(((Action)action).Data);
+            DatasourceUserSettings localSettings = (DatasourceUserSettings)action.Data;
 
             LogWriter.Debug("Adding changed datasource settings");
             _appLogic.GetDatasourceManager().SetDatasourceUserSettings(localSettings);
@@ -777,7 +777,7 @@ namespace Core.AutoSync
 
         private static bool ProcessAddToShortlist(ActionSyncAddToShortlist action)
         {
-            DLL_Track localTrack = RemovePreloadFromAutoSyncTrack(((DLL_Track)((Action)action).Data));
+            DLL_Track localTrack = RemovePreloadFromAutoSyncTrack((DLL_Track)action.Data);
 
             LogWriter.Debug("Adding track to shortlist");
             _appLogic.LikePlaylistTrack(localTrack, false);
@@ -786,7 +786,7 @@ namespace Core.AutoSync
 
         private static bool ProcessCustomEvent(ActionSyncCustomEvent action)
         {
-            string customEvent = (string)(((Action)action).Data);
+            string customEvent = (string)action.Data;
 
             switch (customEvent)
             {
@@ -832,7 +832,7 @@ namespace Core.AutoSync
         /// </summary>
         private static bool ProcessMarkListened(ActionSyncMarkListened action)
         {
-            DLL_Track localTrack = (DLL_Track)(((Action)action).Data);
+            DLL_Track localTrack = (DLL_Track)action.Data;
 
             DLL_Track track = _appLogic.GetPlaylistManager().GetTrackListItemThatMatches(localTrack);
 
@@ -849,7 +849,7 @@ namespace Core.AutoSync
 
         private static bool ProcessMultiMarkListened(ActionSyncMultiMarkListened action)
         {
-            List<DLL_Track> localTracks = (List<DLL_Track>)(((Action)action).Data);
+            List<DLL_Track> localTracks = (List<DLL_Track>)action.Data;
 
             foreach (DLL_Track localTrack in localTracks)
             {
@@ -873,7 +873,7 @@ namespace Core.AutoSync
         /// </summary>
         private static bool ProcessMultiTracksUpdatedInList(Action action, TrackListType listType)
         {
-            List<DLL_Track> localTracks = RemovePreloadsFromAutoSyncTracks((List<DLL_Track>)(((Action)action).Data));
+            List<DLL_Track> localTracks = RemovePreloadsFromAutoSyncTracks((List<DLL_Track>)action.Data);
 
             TrackListManager listManager;
             if (listType == TrackListType.Shortlist)
@@ -917,7 +917,7 @@ namespace Core.AutoSync
 
         private static bool ProcessMarkNotListened(ActionSyncMarkNotListened action)
         {
-            DLL_Track localTrack = (DLL_Track)(((Action)action).Data);
+            DLL_Track localTrack = (DLL_Track)action.Data;
 
             DLL_Track track = _appLogic.GetPlaylistManager().GetTrackListItemThatMatches(localTrack);
 
@@ -934,7 +934,7 @@ namespace Core.AutoSync
 
         private static bool ProcessRemoveFromPlaylist(ActionSyncRemoveFromPlaylist action)
         {
-            DLL_Track localTrack = (DLL_Track)(((Action)action).Data);
+            DLL_Track localTrack = (DLL_Track)action.Data;
             LogWriter.Debug("Removing track from playlist");
             _appLogic.RemoveTrackFromPlaylist(localTrack, false, false);
             return true;
@@ -942,7 +942,7 @@ namespace Core.AutoSync
 
         private static bool ProcessRemoveMultipleFromPlaylist(ActionSyncRemoveMultipleFromPlaylist action)
         {
-            List<DLL_Track> localTracks = (List<DLL_Track>)(((Action)action).Data);
+            List<DLL_Track> localTracks = (List<DLL_Track>)action.Data;
             LogWriter.Debug(String.Format("Removing [{0}] tracks from playlist", localTracks.Count));
             _appLogic.RemoveTracksFromPlaylist(localTracks, false, false, false, false);
             return true;
@@ -950,7 +950,7 @@ namespace Core.AutoSync
 
         private static bool ProcessRemoveFromShortlist(ActionSyncRemoveFromShortlist action)
         {
-            DLL_Track localTrack = (DLL_Track)(((Action)action).Data);
+            DLL_Track localTrack = (DLL_Track)action.Data;
             LogWriter.Debug("Removing track from shortlist");
             _appLogic.RemoveTrackFromShortlist(localTrack, true, false);
             return true;
@@ -958,7 +958,7 @@ namespace Core.AutoSync
 
         private static bool ProcessRemoveMultipleFromShortlist(ActionSyncRemoveMultipleFromShortlist action)
         {
-            List<DLL_Track> localTracks = (List<DLL_Track>)(((Action)action).Data);
+            List<DLL_Track> localTracks = (List<DLL_Track>)action.Data;
             LogWriter.Debug(String.Format("Removing [{0}] tracks from shortlist", localTracks.Count));
             _appLogic.RemoveTracksFromShortlist(localTracks, false, false);
             return true;
@@ -970,7 +970,7 @@ namespace Core.AutoSync
         /// </summary>
         private static bool ProcessLastFetchTimesChanged(ActionSyncLastFetchTimesChanged action)
         {
-            DatasourceFetchData fetchData = (DatasourceFetchData)(((Action)action).Data);
+            DatasourceFetchData fetchData = (DatasourceFetchData)action.Data;
             if(fetchData != null)
             {
                 var newLastFetchTimes = fetchData.LastFetchData;
