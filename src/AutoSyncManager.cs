@@ -473,24 +473,24 @@ namespace Core.AutoSync
             // Is it a WebException?
             // Treat all Web Exceptions as informational - will raise an issue with data access next time we refresh
             // Trackhunter is NOT an offline application, any communication issues are unable to be resolved locally
-            if (exception is WebException)
+            if (exception is WebException webException)
             {
                 // Raise event
                 RaisePollError(MessageType.Information, "Error when trying sync.\n\nPlease check your network connection.");
 
-                if ((exception as WebException).Status == WebExceptionStatus.Timeout)
+                if (webException.Status == WebExceptionStatus.Timeout)
                 {
                     LogWriter.Warn(String.Format("AutoSync {0} timed out", operationName));
                 }
-                else if ((exception as WebException).Status == WebExceptionStatus.NameResolutionFailure)
+                else if (webException.Status == WebExceptionStatus.NameResolutionFailure)
                 {
                     LogWriter.Warn(String.Format("AutoSync {0} name resolution failure", operationName));
                 }
-                else if ((exception as WebException).Status == WebExceptionStatus.ConnectFailure)
+                else if (webException.Status == WebExceptionStatus.ConnectFailure)
                 {
                     LogWriter.Warn(String.Format("AutoSync {0} connect failure", operationName));
                 }
-                else if ((exception as WebException).Status == WebExceptionStatus.ConnectionClosed)
+                else if (webException.Status == WebExceptionStatus.ConnectionClosed)
                 {
                     LogWriter.Warn(String.Format("AutoSync {0} connect failure", operationName));
                 }
@@ -800,8 +800,7 @@ namespace Core.AutoSync
                     // Setting this flag makes PollChanges skip the catch-up check once, so the
                     // actions just queued by the send-all request are pushed on the next poll
                     // instead of being bounced back in a loop right away.
-                    bool rc = _appLogic.SendAllAutoSyncDataToOtherDevices();
-                    if (rc == true)
+                    if (_appLogic.SendAllAutoSyncDataToOtherDevices())
                     {
                         _justProcessedSendAllDataRequest = true;
                         return true;
