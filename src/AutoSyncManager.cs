@@ -251,7 +251,7 @@ namespace Core.AutoSync
                         return pushCount;
                     }
 
-                    // All credit response from service, update local storage
+                    // Successful response from service, update local storage
                     LogWriter.Debug("Pushed [" + response.PushedActionIds.Count + "] actions successfully");
                     // Only the IDs the service reports as pushed are marked consumed; any action
                     // in the batch that it leaves out stays queued and is resent next time.
@@ -988,7 +988,7 @@ namespace Core.AutoSync
         #region Cleanup Methods
         /// <summary>
         /// Expires queued sync actions older than AutoSyncActionExpiryDays days before now; for
-        /// example, a setting of 7 cutoffs at now minus 7 days. The multi-remove, multi-mark and
+        /// example, a setting of 7 cuts off at now minus 7 days. The multi-remove, multi-mark and
         /// update-shortlist codes are not in this list, so they are never expired here.
         /// </summary>
         public static void Cleanup()
@@ -1007,9 +1007,8 @@ namespace Core.AutoSync
 
         #region Recording Actions Methods
         /// <summary>
-        /// Only the shortlist is supported; a playlist add throws NotImplementedException even when
-        /// AutoSync is off? No: the throw sits inside the AutoSyncActive check, so it happens only
-        /// when AutoSync is on.
+        /// Only the shortlist is supported; while AutoSync is active, any other list type throws
+        /// NotImplementedException.
         /// </summary>
         public static void RecordTrackAddedToList(DLL_Track track, TrackListType listType)
         {
