@@ -540,7 +540,7 @@ namespace Core.AutoSync
                     LogWriter.Debug("Pulled [" + pulledActions.Count + "] actions to process");
 
                     // WarnIfChangesFound was set because this is a manual request which won't run (when we're displaying likes, playlist is empty)
-                    if (pulledActions.Count > 0 & warnIfChangesFound)
+                    if (pulledActions.Count > 0 && warnIfChangesFound)
                     {
                         // Raise event
                         RaisePollError(MessageType.Error, "AutoSync is trying to pull updates down and not all tracks are being shown on the lists. Please switch to showing all types so AutoSync can process the updates safely.");
@@ -998,7 +998,7 @@ namespace Core.AutoSync
                     ActionCode.SyncAddHistory, ActionCode.SyncUpdateFilters, ActionCode.SyncAddMultipleToPlaylist, ActionCode.SyncChangeSources, ActionCode.SyncAddToShortlist,
                     ActionCode.SyncCustomEvent, ActionCode.SyncMarkListened, ActionCode.SyncMarkNotListened, ActionCode.SyncRemoveFromPlaylist, ActionCode.SyncRemoveFromShortlist,
                     ActionCode.SyncLastFetchTimesChanged
-                }, DateTime.Now.AddDays(0 - _envSettings.AutoSyncActionExpiryDays));
+                }, DateTime.Now.AddDays(-_envSettings.AutoSyncActionExpiryDays));
 
             // Raise event
             RaiseLocalQueueChangedEvent();
